@@ -148,7 +148,8 @@ namespace ZenroLix.Logging.Logger
                         message = message + " - " + ex.ToString();
                     }
 
-                    TraceMessage reportMessage = new TraceMessage(componentName, loglevel, methodName, message);
+                    // Reporting names the level one place lower, with Trace and Debug both written as LOG.
+                    TraceMessage reportMessage = new TraceMessage(componentName, (ZenroLix.Logging.Reporting.LogLevel)Math.Max((int)loglevel - 1, 0), methodName, message);
 
                     // If reporting interface isn't valid, attempt to reload again.
                     if (reporting == null)
@@ -187,7 +188,7 @@ namespace ZenroLix.Logging.Logger
                 string type = config.ReportingAssembly.Type;
 
                 // Load the Reporting Interface dynamically.
-                Assembly assembly = Assembly.LoadFile(string.Format(CultureInformation, "{0}\\{1}", path, filenName));
+                Assembly assembly = Assembly.LoadFile(string.Format(CultureInformation, "{0}{1}{2}", path, Path.DirectorySeparatorChar, filenName));
                 Type type1 = assembly.GetType(type);
 
                 // Get the interface type.

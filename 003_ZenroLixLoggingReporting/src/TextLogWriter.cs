@@ -46,7 +46,7 @@ namespace ZenroLix.Logging.Reporting
 
             // A new file is started per rollover; names from the same second are made unique by
             // GetUniqueFile.
-            currentFile = filePath + "\\"+ DateTime.Now.ToString(FILE_NAME_FORMAT)+fileExtn;
+            currentFile = Path.Combine(filePath, DateTime.Now.ToString(FILE_NAME_FORMAT)+fileExtn);
             currentFile = GetUniqueFile(currentFile);
             // CreateNewWriter never reuses an existing file; other processes may read it while it
             // is open.
@@ -68,7 +68,7 @@ namespace ZenroLix.Logging.Reporting
             while (File.Exists(file))
             {
                 // Suffixes count upward, for example name_1, name_2, until a free name is found.
-                file =  parentFolder+"\\" + filename + "_" + (++i) + extn;
+                file = Path.Combine(parentFolder, filename + "_" + (++i) + extn);
             }
 
             return file;

@@ -413,7 +413,7 @@ namespace ZenroLix.UnifyCSVExtractionTool
         /// </summary>
         private void GetADUsers(ref List<UnifyUser> changes, BackgroundWorker worker, DoWorkEventArgs e, out string errorMessage)
         {
-            string objectQuery = " (objectCategory=user) ";
+            string objectQuery = "(objectCategory=user)";
             errorMessage = string.Empty;
             //AD Path
             progressCount = 0;
