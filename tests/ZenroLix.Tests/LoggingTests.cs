@@ -219,7 +219,7 @@ namespace ZenroLix.Tests
                 }
                 count = after.Length;
             }
-            Assert.True(false, "no file was deleted");
+            Assert.Fail("no file was deleted");
         }
 
         private class AuditMessage : ReportMessage
