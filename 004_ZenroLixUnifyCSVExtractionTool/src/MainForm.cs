@@ -242,8 +242,9 @@ namespace ZenroLix.UnifyCSVExtractionTool
                 return;
             }
 
+            string result = "Result: " + (e.Result ?? ADResultFlags.Completed);
             StringBuilder outcome = new StringBuilder();
-            outcome.AppendLine("Result: " + (e.Result ?? ADResultFlags.Completed));
+            outcome.AppendLine(result);
             if (!string.IsNullOrEmpty(extract.CurrentFile))
             {
                 outcome.AppendLine("File: " + extract.CurrentFile);
@@ -260,7 +261,7 @@ namespace ZenroLix.UnifyCSVExtractionTool
             {
                 outcome.AppendLine("Warning: the file holds more than 5000 users.");
             }
-            statusLabel.Text = "Result: " + (e.Result ?? ADResultFlags.Completed);
+            statusLabel.Text = result;
             MessageBox.Show(this, outcome.ToString(), Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
