@@ -88,7 +88,7 @@ namespace ZenroLix.Logging.Reporting
                     Array.Sort(fileEntries, myComparer);
 
                     // Index of the removable file ( Indexing starts from zero)
-                    for (int fileIndex = fileEntries.Length - 1; fileIndex >= maxFileCount - 1 ; fileIndex--)
+                    for (int fileIndex = fileEntries.Length - 1; fileIndex >= maxFileCount ; fileIndex--)
                     {
                         string fileName = fileEntries[fileIndex];
                         try

@@ -13,17 +13,21 @@ namespace ZenroLix.UnifyCSVExtractionTool
         private ADTreeView adTreeView;
         private Button okButton;
         private Button cancelButton;
+        private string _selectedDN;
 
         public ADBrowseDialog()
         {
             InitializeComponent();
         }
 
+        /// <summary>
+        /// Kept at AfterSelect: under Mono the tree has no selected node once the dialog closes.
+        /// </summary>
         public string SelectedDN
         {
             get
             {
-                return ((ADBase)adTreeView.SelectedNode.Tag).DN;
+                return _selectedDN;
             }
         }
 
@@ -35,6 +39,7 @@ namespace ZenroLix.UnifyCSVExtractionTool
         private void adTreeView_AfterSelect(object sender, TreeViewEventArgs e)
         {
             okButton.Enabled = e.Node != null && e.Node.Tag is ADContainer;
+            _selectedDN = okButton.Enabled ? ((ADBase)e.Node.Tag).DN : null;
         }
 
         private void InitializeComponent()

@@ -1,12 +1,13 @@
 using System.Collections.Generic;
 using System.DirectoryServices;
+using System.Windows.Forms;
 using ZenroLix.UnifyCSVExtractionTool.Common;
 
 namespace ZenroLix.UnifyCSVExtractionTool
 {
     /// <summary>
     /// A container whose child containers and users are read, one level down, on the first
-    /// Populate.
+    /// Populate. Until then its node holds one placeholder child, so that it shows an expander.
     /// </summary>
     internal class ADContainer : ADBase
     {
@@ -57,6 +58,7 @@ namespace ZenroLix.UnifyCSVExtractionTool
                 return;
             }
             _populated = true;
+            TreeNode.Nodes.Clear();
 
             foreach (SearchResult sr in FindChildren(ADUser.ContainerFilter))
             {
@@ -72,7 +74,12 @@ namespace ZenroLix.UnifyCSVExtractionTool
 
         private void AddChild(ADBase child)
         {
-            TreeNode.Nodes.Add(child.CreateTreeNode());
+            TreeNode childNode = child.CreateTreeNode();
+            if (child is ADContainer)
+            {
+                childNode.Nodes.Add(new TreeNode());
+            }
+            TreeNode.Nodes.Add(childNode);
         }
 
         private static string GetChildDN(SearchResult sr)

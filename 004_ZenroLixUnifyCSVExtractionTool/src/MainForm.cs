@@ -373,10 +373,10 @@ namespace ZenroLix.UnifyCSVExtractionTool
             // 
             // randomPasswordRadioButton
             // 
-            this.randomPasswordRadioButton.AutoSize = true;
             this.randomPasswordRadioButton.Checked = true;
             this.randomPasswordRadioButton.Location = new Point(110, 264);
             this.randomPasswordRadioButton.Name = "randomPasswordRadioButton";
+            this.randomPasswordRadioButton.Size = new Size(80, 20);
             this.randomPasswordRadioButton.TabIndex = 7;
             this.randomPasswordRadioButton.TabStop = true;
             this.randomPasswordRadioButton.Text = "Random";
@@ -384,9 +384,9 @@ namespace ZenroLix.UnifyCSVExtractionTool
             // 
             // defaultPasswordRadioButton
             // 
-            this.defaultPasswordRadioButton.AutoSize = true;
             this.defaultPasswordRadioButton.Location = new Point(200, 264);
             this.defaultPasswordRadioButton.Name = "defaultPasswordRadioButton";
+            this.defaultPasswordRadioButton.Size = new Size(75, 20);
             this.defaultPasswordRadioButton.TabIndex = 8;
             this.defaultPasswordRadioButton.Text = "Default:";
             this.defaultPasswordRadioButton.CheckedChanged += new EventHandler(this.passwordRadioButton_CheckedChanged);

@@ -209,9 +209,9 @@ namespace ZenroLix.Tests
                 string[] after = Directory.GetFiles(fixture.LogFolder, "*.csv");
                 if (after.Length < before.Length + 1)
                 {
-                    // The new file made one too many: DeleteOldFiles keeps MaxFileCount - 1 files,
-                    // the newest.
-                    Assert.Equal(LoggingFixture.MaxFileCount - 1, after.Length);
+                    // The new file made one too many: DeleteOldFiles keeps MaxFileCount files, the
+                    // newest, the current one among them.
+                    Assert.Equal(LoggingFixture.MaxFileCount, after.Length);
                     Assert.Contains(ReportingConfigManager.GetCurrentLogFile(), after);
                     string newestBefore = before.OrderByDescending(f => new FileInfo(f).LastWriteTime).First();
                     Assert.Contains(newestBefore, after);
