@@ -115,8 +115,7 @@ namespace ZenroLix.Logging.Logger
         /// <returns>bool true if valid</returns>
         public static bool Validate(out string message)
         {
-            // errorMessage is static and only appended to by the callback, so messages from
-            // earlier calls stay in the result.
+            // errorMessage is static and appended to by the callback; Validate clears it first.
             Validate();
             message = errorMessage;
             // Valid only when no schema event was raised; an empty string and null both count as
@@ -160,7 +159,15 @@ namespace ZenroLix.Logging.Logger
                 {
                     XmlSerializer xmlSerializer = new XmlSerializer(typeof(LoggingConfig));
                     TextReader configFile = new StreamReader(xmlPath);
-                    LoggingConfig tempConfig = (LoggingConfig)xmlSerializer.Deserialize(configFile);
+                    LoggingConfig tempConfig;
+                    try
+                    {
+                        tempConfig = (LoggingConfig)xmlSerializer.Deserialize(configFile);
+                    }
+                    finally
+                    {
+                        configFile.Close();
+                    }
                
                     if (config.Version != null)
                     {
@@ -174,8 +181,6 @@ namespace ZenroLix.Logging.Logger
                         // No configuration held yet, so the whole file is taken as it is.
                         config = tempConfig;
                     }
-
-                    configFile.Close();
                 }
                 else
                 {
@@ -183,8 +188,14 @@ namespace ZenroLix.Logging.Logger
                     TextReader configFile = new StreamReader(xmlPath);
                     // A first load replaces every field; a missing file or bad XML throws from
                     // here to the caller.
-                    config = (LoggingConfig)xmlSerializer.Deserialize(configFile);
-                    configFile.Close();
+                    try
+                    {
+                        config = (LoggingConfig)xmlSerializer.Deserialize(configFile);
+                    }
+                    finally
+                    {
+                        configFile.Close();
+                    }
                 }
             }
         }
@@ -297,6 +308,8 @@ namespace ZenroLix.Logging.Logger
         /// </summary>
         private static void Validate()
         {
+            // Cleared first so errors from an earlier run do not stay in this result.
+            errorMessage = string.Empty;
             // Validate the configuration file with an embedded schema
             XmlSchemaSet schema = new XmlSchemaSet();
             XmlReader schemaFile = null;
@@ -335,6 +348,11 @@ namespace ZenroLix.Logging.Logger
             finally
             {
                 configFile.Close();
+                if (configXsdFileStream != null)
+                {
+                    schemaFile.Close();
+                    configXsdFileStream.Close();
+                }
             }
         }
 

@@ -106,6 +106,11 @@ namespace ZenroLix.Logging.Logger
                 {
                     instance = new Process();
                 }
+                else if (ObjectCount == 1)
+                {
+                    // The last holder had disposed, which stopped the watcher; start it again.
+                    instance.StartConfigFileWatching();
+                }
 
                 return instance;
             }
@@ -202,10 +207,8 @@ namespace ZenroLix.Logging.Logger
                 }
                 else
                 {
-                    // The placeholders are never filled, so the event log entry shows {0} and {1}
-                    // as written.
                     string message = "The assembly, {0} is not a valid data source plug-in as it is not implementing the required interface, {1} ";
-                    this.InternalLog(LogLevel.Warning, message, null);
+                    this.InternalLog(LogLevel.Warning, string.Format(CultureInformation, message, filenName, ReportingInterface), null);
                     isSuccessfull = false;
                 }
             }
@@ -373,23 +376,27 @@ namespace ZenroLix.Logging.Logger
         /// </summary>
         public void Dispose()
         {
-            --ObjectCount;
-            // Only the last holder releases the watcher and the plug-in; earlier callers just
-            // decrement the count.
-            if (ObjectCount == 0)
+            // Under the same lock as CreateInstance, so the count stays right across threads.
+            lock (lockLogger)
             {
-                this.StopConfigFileWatching();
-
-                // The plug-in is cast to IDisposable, which throws if the reporter does not
-                // implement it.
-                if (reporting != null)
+                --ObjectCount;
+                // Only the last holder releases the watcher and the plug-in; earlier callers just
+                // decrement the count.
+                if (ObjectCount == 0)
                 {
-                    ((IDisposable)reporting).Dispose();
-                }
+                    this.StopConfigFileWatching();
 
-                // The singleton instance is kept, so a later CreateInstance reuses it and Log
-                // reloads the plug-in on its next call, but the file watcher is not restarted.
-                reporting = null;
+                    // The plug-in is cast to IDisposable, which throws if the reporter does not
+                    // implement it.
+                    if (reporting != null)
+                    {
+                        ((IDisposable)reporting).Dispose();
+                    }
+
+                    // The singleton instance is kept, so a later CreateInstance reuses it, starts
+                    // the file watcher again, and Log reloads the plug-in on its next call.
+                    reporting = null;
+                }
             }
         }
     }

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using System.Xml.Linq;
 using Xunit;
 using ZenroLix.Logging.Logger;
@@ -135,6 +137,25 @@ namespace ZenroLix.Tests
                 File.WriteAllText(LoggingXml, logging);
                 File.WriteAllText(ReportingXml, reporting);
             }
+            Assert.True(LoggingConfigurationManager.Validate(out message));
+            Assert.Equal(string.Empty, message);
+        }
+
+        [Fact]
+        public void Loggers_OpenedAndClosedOnSeveralThreadsLeaveTheSharedCountAsItWas()
+        {
+            FieldInfo objectCount = typeof(Logger).Assembly.GetType("ZenroLix.Logging.Logger.Process").GetField("ObjectCount", BindingFlags.NonPublic | BindingFlags.Static);
+            int before = (int)objectCount.GetValue(null);
+            Thread[] threads = Enumerable.Range(0, 4).Select(i => new Thread(() =>
+            {
+                for (int j = 0; j < 1000000; j++)
+                {
+                    new Logger("Tests").Dispose();
+                }
+            })).ToArray();
+            Array.ForEach(threads, t => t.Start());
+            Array.ForEach(threads, t => t.Join());
+            Assert.Equal(before, (int)objectCount.GetValue(null));
         }
 
         [Fact]
