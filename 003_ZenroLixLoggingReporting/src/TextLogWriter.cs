@@ -51,7 +51,7 @@ namespace ZenroLix.Logging.Reporting
             // CreateNewWriter never reuses an existing file; other processes may read it while it
             // is open.
             FileStream fs = new FileStream(currentFile, FileMode.CreateNew, FileAccess.Write, FileShare.Read);
-            writer = new StreamWriter(fs, Encoding.ASCII);
+            writer = new StreamWriter(fs, new UTF8Encoding(false));
 
             // Pruning runs after the new file exists, so it is counted among the files kept.
             DeleteOldFiles();

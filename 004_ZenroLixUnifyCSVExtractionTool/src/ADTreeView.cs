@@ -103,8 +103,10 @@ namespace ZenroLix.UnifyCSVExtractionTool
                 treeView.Nodes.Add(containerNode.CreateTreeNode());
                 containerNode.Populate();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // The tree stays empty or half built, so the user is told why.
+                MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
         private void ExpandTreeNode(TreeNode node)

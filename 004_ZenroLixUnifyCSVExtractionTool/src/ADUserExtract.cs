@@ -206,6 +206,11 @@ namespace ZenroLix.UnifyCSVExtractionTool
             // errorMessage is set but not used after this call; failures show up only through
             // e.Result and progress messages.
             GetADUsers(ref changes, worker, e, out errorMessage);
+            // A cancel while reading writes no file.
+            if (e.Cancel)
+            {
+                return;
+            }
             if (changes.Count == 0)
             {
                 worker.ReportProgress(100, "No results found.");
@@ -242,7 +247,7 @@ namespace ZenroLix.UnifyCSVExtractionTool
 
             using (FileStream fs = new FileStream(CurrentFile, FileMode.CreateNew, FileAccess.Write, FileShare.Read))
             {
-                using (StreamWriter writer = new StreamWriter(fs, Encoding.ASCII))
+                using (StreamWriter writer = new StreamWriter(fs, new UTF8Encoding(false)))
                 {
                     WriteHeader(writer);
 
@@ -315,7 +320,11 @@ namespace ZenroLix.UnifyCSVExtractionTool
                         {
                             highestPercentageReached = currentPercentage;
                             worker.ReportProgress(currentPercentage, "Writing CSV file.");
-                            e.Result = ADResultFlags.Completed;
+                            // An error while reading the directory stays the result.
+                            if (!ADResultFlags.ErrorOccured.Equals(e.Result))
+                            {
+                                e.Result = ADResultFlags.Completed;
+                            }
                         }
                     }
                 }
@@ -542,8 +551,8 @@ namespace ZenroLix.UnifyCSVExtractionTool
         }
 
         /// <summary>
-        /// Commas are replaced with spaces and returned at once, so a value holding both a comma
-        /// and a quote never gets quoted.
+        /// Commas are replaced with spaces; a value that still holds a quote or a line break is
+        /// then quoted.
         /// </summary>
         private string ValidateUserProperties(string s)
         {
@@ -554,7 +563,7 @@ namespace ZenroLix.UnifyCSVExtractionTool
 
             if (s.IndexOf(",") > -1)
             {
-                return s.Replace(",", " ");
+                s = s.Replace(",", " ");
             }
 
             // The set also contains commas, but those were already handled above; only quotes and

@@ -104,6 +104,13 @@ namespace ZenroLix.UnifyCSVExtractionTool
                         }
                     }
                 }
+            }
+            catch (Exception ex)
+            {
+                LogUtility.Logger.Error("Unable to get user list", ex);
+            }
+            finally
+            {
                 //Dispose
                 if (cc4UserManager != null)
                 {
@@ -114,11 +121,6 @@ namespace ZenroLix.UnifyCSVExtractionTool
                         cc4UserManager = null;
                     }
                 }
-
-            }
-            catch (Exception ex)
-            {
-                LogUtility.Logger.Error("Unable to get user list", ex);
             }
             return userList;
 

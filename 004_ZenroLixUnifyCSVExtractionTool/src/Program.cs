@@ -6,8 +6,7 @@ namespace ZenroLix.UnifyCSVExtractionTool
     static class Program
     {
         /// <summary>
-        /// Runs the main window. The working directory must be the program's folder, where the
-        /// role maps are kept under Data.
+        /// Runs the main window. The role maps are kept under Data in the program's folder.
         /// </summary>
         [STAThread]
         static void Main()

@@ -12,6 +12,10 @@ namespace ZenroLix.UnifyCSVExtractionTool
 {
     class UnifyRoleMapManager
     {
+        /// <summary>
+        /// The role maps file in the Data folder beside the program, whatever the working directory.
+        /// </summary>
+        private static readonly string DataFile = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Data", "UnifyRoleManager.xml");
 
         private static XDocument LoadUnifyRoleXML()
         {
@@ -23,10 +27,7 @@ namespace ZenroLix.UnifyCSVExtractionTool
                 {
                     Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Data"));
                 }
-                // The directory check uses the assembly folder, but this load and every save use a
-                // relative path, so both only agree when the working directory is the assembly
-                // folder.
-                doc = XDocument.Load("Data\\UnifyRoleManager.xml");
+                doc = XDocument.Load(DataFile);
             }
             catch (System.IO.FileNotFoundException ex)
             {
@@ -34,7 +35,7 @@ namespace ZenroLix.UnifyCSVExtractionTool
                 // zero records instead of an error. Any other load failure escapes to the caller's
                 // catch.
                 doc = new XDocument(new XElement("UnifyRoles"));
-                doc.Save("Data\\UnifyRoleManager.xml");
+                doc.Save(DataFile);
             }
             return doc;
         }
@@ -141,7 +142,7 @@ namespace ZenroLix.UnifyCSVExtractionTool
                     record.SetElementValue("UnifyRole", role.Role);
                     record.SetElementValue("MappingType", role.Mapping);
                     record.SetElementValue("SearchString", role.SearchString);
-                    unifyRoleManager.Save("Data\\UnifyRoleManager.xml");
+                    unifyRoleManager.Save(DataFile);
                     boolReturn = true;
                 }
                 else
@@ -174,7 +175,7 @@ namespace ZenroLix.UnifyCSVExtractionTool
                     if (records != null)
                     {
                          records.Remove();
-                        unifyRoleManager.Save("Data\\UnifyRoleManager.xml");
+                        unifyRoleManager.Save(DataFile);
                         boolReturn = true;
                     }
                 }
@@ -208,7 +209,7 @@ namespace ZenroLix.UnifyCSVExtractionTool
                         new XElement("SearchString", role.SearchString));
 
                     Member.Last().Add(member);
-                    unifyRoleManager.Save("Data\\UnifyRoleManager.xml");
+                    unifyRoleManager.Save(DataFile);
                     boolReturn = true;
                 }
                 else
@@ -270,7 +271,7 @@ namespace ZenroLix.UnifyCSVExtractionTool
                         new XElement("MappingType", "ProfilePath"),
                         new XElement("SearchString", "RMTeacherProfiles")));
 
-                unifyRoleManager.Save("Data\\UnifyRoleManager.xml");
+                unifyRoleManager.Save(DataFile);
             }
             catch (Exception ex)
             {

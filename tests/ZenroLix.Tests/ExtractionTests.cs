@@ -53,7 +53,7 @@ namespace ZenroLix.Tests
             {
                 "PersonID,Username,Password,DisplayName,FirstName,LastName,Role,YearOfEntry,HomeEmailAddress,MisId",
                 "6f1c2b0a-4d3e-4a5b-9c8d-000000000001,apupil,Welcome1,Amy Pupil,Amy,Pupil,Student,2019,apupil@school.local,UPN:A123456789012|ULN:9876543210",
-                "6f1c2b0a-4d3e-4a5b-9c8d-000000000002,bpupil,Welcome1,Ben Pupil,Ben,Pupil,Student,2021,bpupil@school.local,",
+                "6f1c2b0a-4d3e-4a5b-9c8d-000000000002,bpupil,Welcome1,Benoît Pupil,Benoît,Pupil,Student,2021,bpupil@school.local,",
                 "6f1c2b0a-4d3e-4a5b-9c8d-000000000005,doffice,Welcome1,Dan Office,Dan,Office,NonTeachingStaff,,doffice@school.local,",
                 "6f1c2b0a-4d3e-4a5b-9c8d-000000000006,eadmin,Welcome1,Eve Admin,Eve,Admin,NonTeachingStaff,,eadmin@school.local,",
                 "6f1c2b0a-4d3e-4a5b-9c8d-000000000007,fsupport,Welcome1,Fay Support,Fay,Support,NonTeachingStaff,,fsupport@school.local,",

@@ -7,6 +7,7 @@ using System.Xml.Linq;
 using Xunit;
 using ZenroLix.Logging.Logger;
 using ZenroLix.Logging.Reporting;
+using ZenroLix.UnifyCSVExtractionTool.Common;
 
 namespace ZenroLix.Tests
 {
@@ -39,7 +40,7 @@ namespace ZenroLix.Tests
         public void Logging_WritesOneLinePerMessageFromTheDefaultLevelUp()
         {
             string id = Guid.NewGuid().ToString("N");
-            Assert.True(fixture.Logger.Log("log " + id));
+            Assert.True(fixture.Logger.Log("Zoë " + id));
             Assert.True(fixture.Logger.Info("info " + id));
             Assert.True(fixture.Logger.Warning("warning " + id));
             Assert.True(fixture.Logger.Error("error " + id, new InvalidOperationException("broken " + id)));
@@ -49,7 +50,7 @@ namespace ZenroLix.Tests
             Assert.Equal(4, lines.Length);
             string[] fields = lines[0].Split(',');
             DateTime.ParseExact(fields[0].Trim('"'), "yyyy/MM/dd HH:mm:ss.fff", null);
-            Assert.Equal(new[] { "\"Tests\"", "INFO", "\"Logging_WritesOneLinePerMessageFromTheDefaultLevelUp\"", "\"log " + id + "\"" }, fields.Skip(2));
+            Assert.Equal(new[] { "\"Tests\"", "INFO", "\"Logging_WritesOneLinePerMessageFromTheDefaultLevelUp\"", "\"Zoë " + id + "\"" }, fields.Skip(2));
             Assert.Equal("WARN", lines[1].Split(',')[3]);
             Assert.Equal("ERROR", lines[2].Split(',')[3]);
             Assert.Contains("error " + id + " - System.InvalidOperationException: broken " + id, lines[2]);
@@ -141,11 +142,15 @@ namespace ZenroLix.Tests
             Assert.Equal(string.Empty, message);
         }
 
+        private static int ObjectCount()
+        {
+            return (int)typeof(Logger).Assembly.GetType("ZenroLix.Logging.Logger.Process").GetField("ObjectCount", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        }
+
         [Fact]
         public void Loggers_OpenedAndClosedOnSeveralThreadsLeaveTheSharedCountAsItWas()
         {
-            FieldInfo objectCount = typeof(Logger).Assembly.GetType("ZenroLix.Logging.Logger.Process").GetField("ObjectCount", BindingFlags.NonPublic | BindingFlags.Static);
-            int before = (int)objectCount.GetValue(null);
+            int before = ObjectCount();
             Thread[] threads = Enumerable.Range(0, 4).Select(i => new Thread(() =>
             {
                 for (int j = 0; j < 1000000; j++)
@@ -155,7 +160,18 @@ namespace ZenroLix.Tests
             })).ToArray();
             Array.ForEach(threads, t => t.Start());
             Array.ForEach(threads, t => t.Join());
-            Assert.Equal(before, (int)objectCount.GetValue(null));
+            Assert.Equal(before, ObjectCount());
+        }
+
+        [Fact]
+        public void ToolLogger_HoldsTheSharedProcessUntilDisposeLog()
+        {
+            LogUtility.DisposeLog();
+            int before = ObjectCount();
+            Assert.True(LogUtility.Logger.Info("tool"));
+            Assert.Equal(before + 1, ObjectCount());
+            LogUtility.DisposeLog();
+            Assert.Equal(before, ObjectCount());
         }
 
         [Fact]

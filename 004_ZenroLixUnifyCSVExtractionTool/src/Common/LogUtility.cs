@@ -50,10 +50,8 @@ namespace ZenroLix.UnifyCSVExtractionTool.Common
                     {
                         if (logger == null)
                         {
+                            // Kept open until DisposeLog.
                             logger = new Logger(logFileName);
-                            // The logger is disposed right after it is created but is still
-                            // returned and used for every log call.
-                            logger.Dispose();
                         }
                     }
 
