@@ -172,8 +172,8 @@ namespace ZenroLix.CC4UserManager.Wrapper
 		{
 			IDictionary<string, IDictionary<string, string>> users = new Dictionary<string, IDictionary<string, string>>();
 
-			// Any exception from the proxy or the search ends the walk and returns whatever users
-			// were gathered so far, possibly an empty dictionary.
+			// Any exception from the proxy or the search is passed on, so a failed read is never
+			// taken for an empty or partial list.
 			try
 			{
 				//first work out which category we're looking for
@@ -231,7 +231,9 @@ namespace ZenroLix.CC4UserManager.Wrapper
 				}
 			}
 			catch (Exception)
-			{ }
+			{
+				throw;
+			}
 
 			return users;
 		}

@@ -26,7 +26,7 @@ namespace ZenroLix.Tests
                 using (CC4UserManagerWrapper wrapper = new CC4UserManagerWrapper())
                 {
                     Assert.False(wrapper.CanConnectToCC4());
-                    Assert.Empty(wrapper.GetUsers("RMSTUDENTPROFILES"));
+                    Assert.Throws<FileNotFoundException>(() => wrapper.GetUsers("RMSTUDENTPROFILES"));
                 }
             }
             finally
