@@ -128,8 +128,14 @@ namespace ZenroLix.Logging.Reporting
             {
                 XmlSerializer s = new XmlSerializer(typeof(ReportingConfig));
                 TextReader r = new StreamReader(xmlPath);
-                config = (ReportingConfig)s.Deserialize(r);
-                r.Close();
+                try
+                {
+                    config = (ReportingConfig)s.Deserialize(r);
+                }
+                finally
+                {
+                    r.Close();
+                }
            }
         }
 
@@ -253,6 +259,11 @@ namespace ZenroLix.Logging.Reporting
             finally
             {
                 reader.Close();
+                if (resourceStream != null)
+                {
+                    xsdReader.Close();
+                    resourceStream.Close();
+                }
             }
         }
 

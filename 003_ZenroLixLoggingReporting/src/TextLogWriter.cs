@@ -129,42 +129,44 @@ namespace ZenroLix.Logging.Reporting
         /// <returns></returns>
         public static TextLogWriter GetInstance(string filePath, string fileExtn, int maxFileSizeInMB, string txtFieldSeperator, int maxFileCount)
         {
-            // Double-checked locking; the second test stops two threads both building an instance.
+            // Double-checked locking; the second test stops two threads both building an instance,
+            // and the instance is only published once its settings are in place.
             if (instance == null)
             {
                 lock (writerLock)
                 {
                     if (instance == null)
                     {
-                        instance = new TextLogWriter();
-                        instance.filePath = filePath;
-                        instance.fileExtn = fileExtn;
-                        instance.txtFieldSeperator = txtFieldSeperator; 
+                        TextLogWriter newInstance = new TextLogWriter();
+                        newInstance.filePath = filePath;
+                        newInstance.fileExtn = fileExtn;
+                        newInstance.txtFieldSeperator = txtFieldSeperator; 
                         if (maxFileSizeInMB > 0)
                         {
                             // Megabytes become bytes using decimal units, for example 5 becomes
                             // 5,000,000.
-                            instance.maxFileSize = maxFileSizeInMB * 1000 * 1000;
+                            newInstance.maxFileSize = maxFileSizeInMB * 1000 * 1000;
                         }
                         else
                         {
                             string errorMessage = "Invalid Maximum file size.";
-                            Exception ex = new Exception("The Maximum file size shoud be greater than zero. Assigning the default value " + instance.maxFileSize);
+                            Exception ex = new Exception("The Maximum file size shoud be greater than zero. Assigning the default value " + newInstance.maxFileSize);
                             InternalLogging(errorMessage, ex, EventLogEntryType.Information);
                         }
 
                         // A count of one is rejected because pruning would then keep no old files.
                         if (maxFileCount > 1)
                         {
-                            instance.maxFileCount = maxFileCount;
+                            newInstance.maxFileCount = maxFileCount;
                         }
                         else
                         {
                             string errorMessage = "Invalid Maximum file count.";
-                            Exception ex = new Exception("The Maximum file count shoud be greater than one. Assigning the default value " + instance.maxFileCount);
+                            Exception ex = new Exception("The Maximum file count shoud be greater than one. Assigning the default value " + newInstance.maxFileCount);
                             InternalLogging(errorMessage, ex, EventLogEntryType.Information);
                         }
 
+                        instance = newInstance;
                     }
                 }
             }
