@@ -239,13 +239,11 @@ namespace ZenroLix.Logging.Logger
         /// <param name="level">String LogLevel to be Saved</param>
         public static void SaveLogLevelWithString(string level)
         {
-            LogLevel newLevel;
             if (Configuration.Version != null)
             {
                 // Case-insensitive and trimmed, so " warning " gives LogLevel.Warning; an unknown
                 // name or null throws before anything is saved.
-                newLevel = (LogLevel)Enum.Parse(typeof(LogLevel), level.Trim(), true);
-                config.DefaultLogLevel = newLevel;
+                config.DefaultLogLevel = (LogLevel)Enum.Parse(typeof(LogLevel), level.Trim(), true);
                 Serialize();
             }
         }
@@ -316,8 +314,8 @@ namespace ZenroLix.Logging.Logger
             Assembly executingAssembly = Assembly.GetExecutingAssembly();
             // The resource name is the assembly name plus the schema file name, e.g.
             // "MyAsm.ZenroLix.Logging.xsd".
-            string result = executingAssembly.GetName().Name + "." + schemaFileName;
-            Stream configXsdFileStream = executingAssembly.GetManifestResourceStream(result);
+            string resourceName = executingAssembly.GetName().Name + "." + schemaFileName;
+            Stream configXsdFileStream = executingAssembly.GetManifestResourceStream(resourceName);
 
             if (configXsdFileStream != null)
             {

@@ -189,26 +189,25 @@ namespace ZenroLix.Logging.Logger
             try
             {
                 string path = config.ReportingAssembly.Path;
-                string filenName = config.ReportingAssembly.FileName;
+                string fileName = config.ReportingAssembly.FileName;
                 string type = config.ReportingAssembly.Type;
 
                 // Load the Reporting Interface dynamically.
-                Assembly assembly = Assembly.LoadFile(string.Format(CultureInformation, "{0}{1}{2}", path, Path.DirectorySeparatorChar, filenName));
-                Type type1 = assembly.GetType(type);
+                Assembly assembly = Assembly.LoadFile(string.Format(CultureInformation, "{0}{1}{2}", path, Path.DirectorySeparatorChar, fileName));
+                Type reportingType = assembly.GetType(type);
 
                 // Get the interface type.
-                Type interface1 = type1.GetInterface(ReportingInterface);
+                Type interfaceType = reportingType.GetInterface(ReportingInterface);
 
                 // Make sure the type exists.
-                if (interface1 != null)
+                if (interfaceType != null)
                 {
-                    object objectReporting = type1.GetConstructor(Type.EmptyTypes).Invoke(null);
-                    reporting = (IReporting)objectReporting;
+                    reporting = (IReporting)reportingType.GetConstructor(Type.EmptyTypes).Invoke(null);
                 }
                 else
                 {
                     string message = "The assembly, {0} is not a valid data source plug-in as it is not implementing the required interface, {1} ";
-                    this.InternalLog(LogLevel.Warning, string.Format(CultureInformation, message, filenName, ReportingInterface), null);
+                    this.InternalLog(LogLevel.Warning, string.Format(CultureInformation, message, fileName, ReportingInterface), null);
                     isSuccessfull = false;
                 }
             }
@@ -386,11 +385,9 @@ namespace ZenroLix.Logging.Logger
                 {
                     this.StopConfigFileWatching();
 
-                    // The plug-in is cast to IDisposable, which throws if the reporter does not
-                    // implement it.
                     if (reporting != null)
                     {
-                        ((IDisposable)reporting).Dispose();
+                        reporting.Dispose();
                     }
 
                     // The singleton instance is kept, so a later CreateInstance reuses it, starts
