@@ -162,8 +162,7 @@ namespace ZenroLix.Logging.Reporting
         /// <returns></returns>
         public static TraceLogConfig ReadTraceLogConfig()
         {
-            ReportingConfig c = Configuration;
-            return c.TraceLog;
+            return Configuration.TraceLog;
         }
 
         /// <summary>
@@ -203,10 +202,10 @@ namespace ZenroLix.Logging.Reporting
 
             // Any type other than TXT, including DB, is searched as .csv, matching how the writer
             // picks its extension.
-            string fileExtn = ".csv";
+            string fileExtn = Reporting.CSV_FileExtension;
             if (currentTraceLogConfig.FileType == FileType.TXT)
             {
-                fileExtn = ".txt";
+                fileExtn = Reporting.TXT_FileExtension;
             }
 
             // Get the current log file
