@@ -174,65 +174,58 @@ namespace ZenroLix.CC4UserManager.Wrapper
 
 			// Any exception from the proxy or the search is passed on, so a failed read is never
 			// taken for an empty or partial list.
-			try
+			//first work out which category we're looking for
+			UserCategory userCategory = GetUserType(userType);
+
+			// Unrecognised or null role names map to None and give an empty result without
+			// touching the proxy.
+			if (userCategory == UserCategory.None)
 			{
-				//first work out which category we're looking for
-				UserCategory userCategory = GetUserType(userType);
+				return users;
+			}
 
-				// Unrecognised or null role names map to None and give an empty result without
-				// touching the proxy.
-				if (userCategory == UserCategory.None)
+			//get the correct part of the tree to search
+			IUserManagerProxy proxy = Proxy;
+
+			//get the full DX profile path for the OUs we're looking for
+			IList<IUserProperties> containers = proxy.GetContainer(new List<string>() { GetNetPath(userCategory) });
+			foreach (IUserProperties props in containers)
+			{
+				//find the users in these OUs
+				SearchSpecification s = new SearchSpecification();
+				s.LookupSubfolders = true;
+				s.RequiredProps = DefaultUserProps;
+				s.Type = ObjectClass.User;
+				s.LookupBase = props;
+				IEnumerable<ObjectDetails> foundUsers = Proxy.SearchObjects(s);
+
+				if (foundUsers != null)
 				{
-					return users;
-				}
-
-				//get the correct part of the tree to search
-				IUserManagerProxy proxy = Proxy;
-
-				//get the full DX profile path for the OUs we're looking for
-				IList<IUserProperties> containers = proxy.GetContainer(new List<string>() { GetNetPath(userCategory) });
-				foreach (IUserProperties props in containers)
-				{
-					//find the users in these OUs
-					SearchSpecification s = new SearchSpecification();
-					s.LookupSubfolders = true;
-					s.RequiredProps = DefaultUserProps;
-					s.Type = ObjectClass.User;
-					s.LookupBase = props;
-					IEnumerable<ObjectDetails> foundUsers = Proxy.SearchObjects(s);
-
-					if (foundUsers != null)
+					foreach (ObjectDetails user in foundUsers)
 					{
-						foreach (ObjectDetails user in foundUsers)
+						//get the fields we're interested in
+						string userName = (string)user.Props.Attributes[PropertyNames.User.Name].Value;
+						if (!users.ContainsKey(userName))
 						{
-							//get the fields we're interested in
-							string userName = (string)user.Props.Attributes[PropertyNames.User.Name].Value;
-							if (!users.ContainsKey(userName))
-							{
-								var values = new Dictionary<string, string>();
-								// Adding through the ICollection interface adds each pair as
-								// built; a duplicate key would throw, but the nine attribute names
-								// here are distinct.
-								var entries = (ICollection<KeyValuePair<string, string>>)values;
-								entries.Add(GetKVP(user, PropertyNames.User.Name));
-								entries.Add(GetKVP(user, PropertyNames.User.Server));
-								entries.Add(GetKVP(user, PropertyNames.User.YearOfEntry));
-								entries.Add(GetKVP(user, PropertyNames.User.ProvisioningNumber));
-								entries.Add(GetKVP(user, PropertyNames.User.UniqueLearnerNumber));
-								entries.Add(GetKVP(user, PropertyNames.User.ProfilePath));
-								entries.Add(GetKVP(user, PropertyNames.User.ParentOU));
-								entries.Add(GetKVP(user, PropertyNames.User.GUID));
-								entries.Add(GetKVP(user, PropertyNames.User.DXGUID));
+							var values = new Dictionary<string, string>();
+							// Adding through the ICollection interface adds each pair as
+							// built; a duplicate key would throw, but the nine attribute names
+							// here are distinct.
+							var entries = (ICollection<KeyValuePair<string, string>>)values;
+							entries.Add(GetKVP(user, PropertyNames.User.Name));
+							entries.Add(GetKVP(user, PropertyNames.User.Server));
+							entries.Add(GetKVP(user, PropertyNames.User.YearOfEntry));
+							entries.Add(GetKVP(user, PropertyNames.User.ProvisioningNumber));
+							entries.Add(GetKVP(user, PropertyNames.User.UniqueLearnerNumber));
+							entries.Add(GetKVP(user, PropertyNames.User.ProfilePath));
+							entries.Add(GetKVP(user, PropertyNames.User.ParentOU));
+							entries.Add(GetKVP(user, PropertyNames.User.GUID));
+							entries.Add(GetKVP(user, PropertyNames.User.DXGUID));
 
-								users.Add(userName, values);
-							}
+							users.Add(userName, values);
 						}
 					}
 				}
-			}
-			catch (Exception)
-			{
-				throw;
 			}
 
 			return users;
