@@ -237,7 +237,7 @@ namespace ZenroLix.UnifyCSVExtractionTool
         /// </summary>
         private void treeView_KeyPress(object sender, KeyPressEventArgs e)
         {
-            if (e.KeyChar == '\r' || e.KeyChar == '\r')
+            if (e.KeyChar == '\r')
             {
                 if (treeView.SelectedNode != null)
                 {

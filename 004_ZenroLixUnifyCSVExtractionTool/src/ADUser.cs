@@ -31,7 +31,7 @@ namespace ZenroLix.UnifyCSVExtractionTool
             get
             {
                 // In-use users get a separate tree icon. The list view icon below never changes.
-                return (InUse == true) ? 11 : 10;
+                return (int)((InUse == true) ? ImageIndexes.UserGreyed : ImageIndexes.User);
             }
         }
 
@@ -39,7 +39,7 @@ namespace ZenroLix.UnifyCSVExtractionTool
         {
             get
             {
-                return 10;
+                return (int)ImageIndexes.User;
             }
         }
 

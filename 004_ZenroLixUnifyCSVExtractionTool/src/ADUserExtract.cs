@@ -176,7 +176,6 @@ namespace ZenroLix.UnifyCSVExtractionTool
             {
                 CC4User cc4User = new CC4User();
                 userList = cc4User.GetUsers(profilePath);
-                cc4User = null;
             }
             catch (Exception ex)
             {
@@ -265,9 +264,7 @@ namespace ZenroLix.UnifyCSVExtractionTool
                         //Get cc4 Attributes
                         if (IsCC4Installed)
                         {
-                            // The cast assumes the lookup returns a concrete Dictionary; it always
-                            // returns one when nothing is found.
-                            IDictionary<string, string> userAttributes = (Dictionary<string, string>)InstantiateFromSearchResultFromCC4(change.ProfilePath, change.UserName);
+                            IDictionary<string, string> userAttributes = InstantiateFromSearchResultFromCC4(change.ProfilePath, change.UserName);
                             if (userAttributes.Count > 0)
                             {
                                 //Get YearOfEntry
@@ -570,7 +567,7 @@ namespace ZenroLix.UnifyCSVExtractionTool
             // line breaks reach the quoting step.
             if (s.IndexOfAny("\",\n,\r".ToCharArray()) > -1)
             {
-                return ("\"" + s.Replace("\"", "\"\"") + "\"").ToString();
+                return "\"" + s.Replace("\"", "\"\"") + "\"";
             }
 
             return s;
@@ -780,8 +777,7 @@ namespace ZenroLix.UnifyCSVExtractionTool
                     if (results != null)
                     {
                         LogUtility.Logger.Info(string.Format("Control group present in the DC {0}", controlGroup));
-                        // Lower-cased, presumably to match how ADHelper.IsMemberOf compares; that
-                        // method's code is not shown.
+                        // Lower-cased; ADHelper.IsMemberOf compares without regard to case.
                         return ADHelper.GetStringAttribute(results, "distinguishedName").ToLower();
                     }
                 }

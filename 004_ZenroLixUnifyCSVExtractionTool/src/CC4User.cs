@@ -34,7 +34,7 @@ namespace ZenroLix.UnifyCSVExtractionTool
             {
                 // Loaded from the raw bytes of the embedded resource; any failure returns null,
                 // and GetUsers then returns an empty list.
-                return System.Reflection.Assembly.Load(Properties.Resources.CC4Wrapper);
+                return Assembly.Load(Properties.Resources.CC4Wrapper);
 
             }
             catch (BadImageFormatException bmex)
@@ -50,13 +50,13 @@ namespace ZenroLix.UnifyCSVExtractionTool
 
         private Type GetClassObject(string typeName)
         {
-            Type objCC4UserManager = null;
+            Type cc4UserManagerType = null;
             if (CC4Assembly != null)
             {
                 try
                 {
-                    objCC4UserManager = cc4Assembly.GetType(typeName);
-                    if (objCC4UserManager == null)
+                    cc4UserManagerType = cc4Assembly.GetType(typeName);
+                    if (cc4UserManagerType == null)
                         throw new ArgumentException(String.Format("Unable to locate type {0}", typeName));
                 }
                 catch (Exception ex)
@@ -66,7 +66,7 @@ namespace ZenroLix.UnifyCSVExtractionTool
                     LogUtility.Logger.Error(String.Format("Unable to locate type {0}", typeName), ex);
                 }
             }
-            return objCC4UserManager;
+            return cc4UserManagerType;
         }
 
         /// <summary>
@@ -79,26 +79,24 @@ namespace ZenroLix.UnifyCSVExtractionTool
             object cc4UserManager = null;
             try
             {
-                Type objCC4UserManager = GetClassObject(CC4UserManager);
-                if (objCC4UserManager != null)
+                Type cc4UserManagerType = GetClassObject(CC4UserManager);
+                if (cc4UserManagerType != null)
                 {
                     // Needs a public parameterless constructor; without one GetConstructor returns
                     // null and the call throws, which the catch below logs.
-                    cc4UserManager = (object)objCC4UserManager.GetConstructor(new Type[] { }).Invoke(null);
+                    cc4UserManager = cc4UserManagerType.GetConstructor(new Type[] { }).Invoke(null);
                     if (cc4UserManager != null)
                     {
                         MethodInfo canConnectToCC4 = cc4UserManager.GetType().GetMethod("CanConnectToCC4");
                         if (canConnectToCC4 != null)
                         {
-                            object isCC4Connected = (object)canConnectToCC4.Invoke(cc4UserManager, null);
                             // The cast assumes CanConnectToCC4 returns a bool.
-                            if ((bool)isCC4Connected)
+                            if ((bool)canConnectToCC4.Invoke(cc4UserManager, null))
                             {
                                 MethodInfo getCC4UserList = cc4UserManager.GetType().GetMethod("GetUsers");
                                 if (getCC4UserList != null)
                                 {
-                                    object invokedobject = getCC4UserList.Invoke(cc4UserManager, new object[] { profilePath });
-                                    userList = (IDictionary<string, IDictionary<string, string>>)invokedobject;
+                                    userList = (IDictionary<string, IDictionary<string, string>>)getCC4UserList.Invoke(cc4UserManager, new object[] { profilePath });
                                 }
                             }
                         }
@@ -118,7 +116,6 @@ namespace ZenroLix.UnifyCSVExtractionTool
                     if (dispose != null)
                     {
                         dispose.Invoke(cc4UserManager, null);
-                        cc4UserManager = null;
                     }
                 }
             }

@@ -23,13 +23,13 @@ namespace ZenroLix.UnifyCSVExtractionTool
             try
             {
                 //Check if the data path exists, if not create it.
-                if (!Directory.Exists(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Data")))
+                if (!Directory.Exists(Path.GetDirectoryName(DataFile)))
                 {
-                    Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Data"));
+                    Directory.CreateDirectory(Path.GetDirectoryName(DataFile));
                 }
                 doc = XDocument.Load(DataFile);
             }
-            catch (System.IO.FileNotFoundException ex)
+            catch (FileNotFoundException)
             {
                 // A missing file is replaced by an empty UnifyRoles root and saved, so callers see
                 // zero records instead of an error. Any other load failure escapes to the caller's
@@ -54,15 +54,14 @@ namespace ZenroLix.UnifyCSVExtractionTool
                                       // Enum names are matched ignoring case, so "student" parses
                                       // as Student; an unknown name throws and the whole list
                                       // comes back null with the message set.
-                                      Role = (UnifyRole)Enum.Parse(typeof(UnifyRole), member.Descendants("UnifyRole").First().Value.ToString(), true),
-                                      Mapping = (MappingType)Enum.Parse(typeof(MappingType), member.Descendants("MappingType").First().Value.ToString(), true),
+                                      Role = (UnifyRole)Enum.Parse(typeof(UnifyRole), member.Descendants("UnifyRole").First().Value, true),
+                                      Mapping = (MappingType)Enum.Parse(typeof(MappingType), member.Descendants("MappingType").First().Value, true),
                                       SearchString = member.Descendants("SearchString").First().Value,
                                       Id = Convert.ToInt32(member.Attribute("Id").Value),
                                   };
                     // Sorting follows the UnifyRole declaration order, not the Id order in the
                     // file.
-                    var queryResults = (from member in records orderby member.Role select member).ToList();
-                    return queryResults;
+                    return (from member in records orderby member.Role select member).ToList();
                 }
             }
             catch (Exception ex)
@@ -82,8 +81,7 @@ namespace ZenroLix.UnifyCSVExtractionTool
                 XDocument unifyRoleManager = LoadUnifyRoleXML();
                 if (unifyRoleManager != null)
                 {
-                    int count = unifyRoleManager.Descendants("Records").Count();
-                    return count;
+                    return unifyRoleManager.Descendants("Records").Count();
                 }
             }
             catch (Exception ex)
@@ -103,16 +101,15 @@ namespace ZenroLix.UnifyCSVExtractionTool
                 XDocument unifyRoleManager = LoadUnifyRoleXML();
                 if (unifyRoleManager != null)
                 {
-                    var records = (from member in unifyRoleManager.Descendants("Records")
+                    return (from member in unifyRoleManager.Descendants("Records")
                                    where (int)member.Attribute("Id") == id
                                   select new UnifyRoleMap
                                   {
-                                      Role = (UnifyRole)Enum.Parse(typeof(UnifyRole), member.Descendants("UnifyRole").First().Value.ToString(), true),
-                                      Mapping = (MappingType)Enum.Parse(typeof(MappingType), member.Descendants("MappingType").First().Value.ToString(), true),
+                                      Role = (UnifyRole)Enum.Parse(typeof(UnifyRole), member.Descendants("UnifyRole").First().Value, true),
+                                      Mapping = (MappingType)Enum.Parse(typeof(MappingType), member.Descendants("MappingType").First().Value, true),
                                       SearchString = member.Descendants("SearchString").First().Value,
                                       Id = Convert.ToInt32(member.Attribute("Id").Value),
                                   }).SingleOrDefault();
-                    return records;
                 }
             }
             catch (Exception ex)
@@ -127,14 +124,14 @@ namespace ZenroLix.UnifyCSVExtractionTool
             bool boolReturn = false;
             errorMessage = "";
             XDocument unifyRoleManager = null;
-            IEnumerable<XElement> Member = null;
+            IEnumerable<XElement> records = null;
             try
             {
                 unifyRoleManager = LoadUnifyRoleXML();
                 // Only direct children of the root are searched here, while the read methods use
                 // Descendants and would also see nested Records.
-                Member = unifyRoleManager.Element("UnifyRoles").Elements("Records");
-                XElement record = Member.Where(member => Convert.ToInt32(member.Attribute("Id").Value) == role.Id).SingleOrDefault();
+                records = unifyRoleManager.Element("UnifyRoles").Elements("Records");
+                XElement record = records.Where(member => Convert.ToInt32(member.Attribute("Id").Value) == role.Id).SingleOrDefault();
                 if (record != null)
                 {
                     // Enum values are written by their names, matching what the case-insensitive
@@ -169,12 +166,12 @@ namespace ZenroLix.UnifyCSVExtractionTool
                 unifyRoleManager = LoadUnifyRoleXML();
                 if (unifyRoleManager!=null)
                 {
-                    XElement records = unifyRoleManager.Descendants("Records").Where(member => Convert.ToInt32(member.Attribute("Id").Value) == id).SingleOrDefault();
+                    XElement record = unifyRoleManager.Descendants("Records").Where(member => Convert.ToInt32(member.Attribute("Id").Value) == id).SingleOrDefault();
                     // A missing Id returns false with an empty errorMessage, unlike the update
                     // path, which sets a message.
-                    if (records != null)
+                    if (record != null)
                     {
-                         records.Remove();
+                         record.Remove();
                         unifyRoleManager.Save(DataFile);
                         boolReturn = true;
                     }
@@ -197,18 +194,18 @@ namespace ZenroLix.UnifyCSVExtractionTool
                 XDocument unifyRoleManager = LoadUnifyRoleXML();
                 // Descendants never returns null, so the else branch is never taken; an empty
                 // sequence makes Last throw and the error lands in errorMessage.
-                IEnumerable<XElement> Member = unifyRoleManager.Descendants("UnifyRoles");
-                if (Member != null)
+                IEnumerable<XElement> roots = unifyRoleManager.Descendants("UnifyRoles");
+                if (roots != null)
                 {
                     // The caller supplies the Id; nothing here checks it against existing records,
                     // and a duplicate would later make the single-record lookups fail.
-                    XElement member = new XElement("Records",
+                    XElement record = new XElement("Records",
                         new XAttribute("Id", role.Id),
                         new XElement("UnifyRole", role.Role.ToString()),
                         new XElement("MappingType", role.Mapping),
                         new XElement("SearchString", role.SearchString));
 
-                    Member.Last().Add(member);
+                    roots.Last().Add(record);
                     unifyRoleManager.Save(DataFile);
                     boolReturn = true;
                 }
@@ -239,7 +236,7 @@ namespace ZenroLix.UnifyCSVExtractionTool
                     id = (from member in unifyRoleManager.Descendants("Records") select Convert.ToInt32(member.Attribute("Id").Value)).Max();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return id + 1;
