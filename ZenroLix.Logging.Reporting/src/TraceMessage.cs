@@ -9,8 +9,8 @@ namespace ZenroLix.Logging.Reporting
         /// <summary>
         /// Always registered as a Trace message so Report routes it to the file writer.
         /// </summary>
-        public TraceMessage(string ComponentName, LogLevel traceLevel, string methodName, string message)
-            : base(ComponentName, ReportMessageType.Trace)
+        public TraceMessage(string componentName, LogLevel traceLevel, string methodName, string message)
+            : base(componentName, ReportMessageType.Trace)
         {
             this.TraceLevel = traceLevel;
             this.MethodName = methodName;

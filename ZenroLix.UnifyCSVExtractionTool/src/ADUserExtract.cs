@@ -105,7 +105,7 @@ namespace ZenroLix.UnifyCSVExtractionTool
                             GetCC4User(role.SearchString.ToUpper());
                             // Worked example: with 4 roles the second reports (2/4)*100 = 50;
                             // progress is only reported when it rises.
-                            int currentPercentage = (int)(((float)progressCounter / (float)Roles.Count) * 100);
+                            int currentPercentage = (int)(((float)progressCounter / Roles.Count) * 100);
                             if (currentPercentage > highestPercentageReached)
                             {
                                 highestPercentageReached = currentPercentage;
