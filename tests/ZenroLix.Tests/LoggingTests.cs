@@ -125,21 +125,29 @@ namespace ZenroLix.Tests
             try
             {
                 // An element the serializer skips, so the watching Process still reads the file.
-                File.WriteAllText(LoggingXml, logging.Replace("</LoggingConfig>", "<Colour>Red</Colour></LoggingConfig>"));
+                Write(LoggingXml, logging.Replace("</LoggingConfig>", "<Colour>Red</Colour></LoggingConfig>"));
                 Assert.False(LoggingConfigurationManager.Validate(out message));
                 Assert.Contains("Colour", message);
 
-                File.WriteAllText(ReportingXml, reporting.Replace("<FileType>CSV</FileType>", "<FileType>PDF</FileType>"));
+                Write(ReportingXml, reporting.Replace("<FileType>CSV</FileType>", "<FileType>PDF</FileType>"));
                 Assert.False(ReportingConfigManager.Validate(out message));
                 Assert.Contains("PDF", message);
             }
             finally
             {
-                File.WriteAllText(LoggingXml, logging);
-                File.WriteAllText(ReportingXml, reporting);
+                Write(LoggingXml, logging);
+                Write(ReportingXml, reporting);
             }
             Assert.True(LoggingConfigurationManager.Validate(out message));
             Assert.Equal(string.Empty, message);
+        }
+
+        /// <summary>
+        /// Writes a config file, retried while the watching Process still reads it after an earlier save.
+        /// </summary>
+        private static void Write(string path, string text)
+        {
+            Assert.True(LoggingFixture.WaitFor(() => { try { File.WriteAllText(path, text); return true; } catch (IOException) { return false; } }));
         }
 
         private static int ObjectCount()
